@@ -86,7 +86,7 @@ public class MainForm : Form {
         b.Click += h; Controls.Add(b); return b;
     }
 
-    Srv Current() { return cmb.SelectedItem == null ? null : servers.Find(s => s.Name == (string)cmb.SelectedItem); }
+    Srv Current() { return cmb.SelectedIndex < 0 ? null : servers[cmb.SelectedIndex]; }
     Dictionary<string,string> Sec(string name) {
         if (!secrets.ContainsKey(name)) secrets[name] = new Dictionary<string,string>();
         return secrets[name]; }
