@@ -174,12 +174,16 @@ public class MainForm : Form {
 
     void AgentLoopAll() {
         var last = new Dictionary<string, string>();
+        var due = new Dictionary<string, DateTime>();
         while (agentRun) {
             List<Srv> snapshot;
             try { snapshot = new List<Srv>(servers); } catch { Thread.Sleep(500); continue; }
             foreach (var sv in snapshot) {
                 if (!agentRun) break;
                 if (sv.DlUrl.Trim() == "") continue;
+                DateTime next;
+                if (due.TryGetValue(sv.Name, out next) && DateTime.Now < next) continue;
+                due[sv.Name] = DateTime.Now.AddSeconds(sv.PollSec);
                 try {
                 var url = sv.DlUrl.TrimEnd('/');
                 string ver;
@@ -208,7 +212,7 @@ public class MainForm : Form {
                         Log("[" + sv.Name + "] " + wex.Message);
                 } catch (Exception e) { Log("[" + sv.Name + "] " + e.Message); }
             }
-            for (int i = 0; i < 16 && agentRun; i++) Thread.Sleep(500); // ~8 c
+            if (agentRun) Thread.Sleep(500);
         }
     }
 
