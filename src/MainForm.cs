@@ -12,7 +12,7 @@ public class MainForm : Form {
     List<Srv> servers; Dictionary<string, Dictionary<string,string>> secrets;
     ComboBox cmb; Dictionary<string, TextBox> f = new Dictionary<string, TextBox>();
     TextBox tIb, tFtp, tRdp; CheckBox chkDyn; CheckBox chkShow; TextBox log;
-    Thread agentThread; volatile bool agentRun = false;
+    volatile Thread agentThread; volatile bool agentRun = false;
 
     string[,] FIELDS = {
         {"Name","Имя (ключ)"}, {"RdpHost","RDP / хост"}, {"RdpUser","RDP пользователь"},
@@ -168,18 +168,19 @@ public class MainForm : Form {
         agentRun = true; btn.Text = "Стоп агента";
         int n = servers.FindAll(x => x.DlUrl.Trim() != "").Count;
         Log("Агент запущен: слежу за " + n + " баз(ами) по HTTPS.");
-        agentThread = new Thread(AgentLoopAll) { IsBackground = true };
+        var prev = agentThread;
+        agentThread = new Thread(() => { if (prev != null) prev.Join(); AgentLoopAll(); }) { IsBackground = true };
         agentThread.Start();
     }
 
     void AgentLoopAll() {
         var last = new Dictionary<string, string>();
         var due = new Dictionary<string, DateTime>();
-        while (agentRun) {
+        while (agentRun && agentThread == Thread.CurrentThread) {
             List<Srv> snapshot;
             try { snapshot = new List<Srv>(servers); } catch { Thread.Sleep(500); continue; }
             foreach (var sv in snapshot) {
-                if (!agentRun) break;
+                if (!agentRun || agentThread != Thread.CurrentThread) break;
                 if (sv.DlUrl.Trim() == "") continue;
                 DateTime next;
                 if (due.TryGetValue(sv.Name, out next) && DateTime.Now < next) continue;
@@ -203,8 +204,7 @@ public class MainForm : Form {
                     foreach (var x in Directory.GetFileSystemEntries(sv.ExtSrc))
                         if (File.Exists(x)) File.Delete(x); else Directory.Delete(x, true);
                     CopyDir(tmp, sv.ExtSrc);
-                    Deploy(sv);
-                    last[sv.Name] = ver;
+                    if (Deploy(sv)) last[sv.Name] = ver;
                 }
                 } catch (System.Net.WebException wex) {
                     var wr = wex.Response as System.Net.HttpWebResponse;
@@ -231,7 +231,7 @@ public class MainForm : Form {
         if (!DoSave(false)) return;
         new Thread(() => Deploy(s)) { IsBackground = true }.Start();
     }
-    void Deploy(Srv s) {
+    bool Deploy(Srv s) {
         try {
             var sec = Sec(s.Name);
             string ibpass = sec.ContainsKey("ib") ? sec["ib"] : "";
@@ -253,10 +253,11 @@ public class MainForm : Form {
             if (c2 != 0) {
                 Log("ОШИБКА наката (код " + c2 + "). Вероятна монополия (реструктуризация) — активные сеансы. Бэкап: " + bdir);
                 Log(TailLog(log));
-                return;
+                return false;
             }
             Log("OK. Расширение обновлено. Прежняя версия: " + bdir);
-        } catch (Exception e) { Log("Deploy: " + e.Message); }
+            return true;
+        } catch (Exception e) { Log("Deploy: " + e.Message); return false; }
     }
     int Run(string exe, string args) {
         if (!File.Exists(exe)) { Log("НЕ найден 1cv8.exe: " + exe); return -1; }

@@ -26,7 +26,7 @@ public class DeployTests : UiTest
     {
         string dir = Path.Combine(tmp, "zip-" + System.Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
-        File.WriteAllText(Path.Combine(dir, "Module.bsl"), module);
+        if (module != null) File.WriteAllText(Path.Combine(dir, "Module.bsl"), module);
         ZipFile.CreateFromDirectory(dir, dir + ".zip");
         return File.ReadAllBytes(dir + ".zip");
     }
@@ -86,6 +86,32 @@ public class DeployTests : UiTest
             Assert.Equal("версия 2", File.ReadAllText(Path.Combine(src, "Module.bsl")));
             Click(form, "Стоп агента");
             Assert.Contains("Агент остановлен.", Log(form));
+        }
+    }
+
+    [Fact]
+    public void Agent_RetriesVersionThatFailedToLoad_AndRestartKeepsOneLoop()
+    {
+        using (var http = new Http(FreePort())) {
+            http.Files["/client_test/ver.txt"] = Encoding.UTF8.GetBytes("1");
+            http.Files["/client_test/ext-src.zip"] = Zip(null);
+            form = Open(); Setup(form);
+            Field(form, "URL раздачи (HTTPS)").Text = http.Url + "/client_test";
+            Field(form, "Опрос, c").Text = "1";
+            Click(form, "Старт агента");
+            Assert.True(WaitLog(form, "ОШИБКА наката"));
+            lock (http.Files) http.Files["/client_test/ext-src.zip"] = Zip("версия 1");
+            Assert.True(WaitLog(form, "OK. Расширение обновлено.", 1, 6));
+
+            Click(form, "Стоп агента"); Click(form, "Старт агента");
+            Assert.True(WaitLog(form, "OK. Расширение обновлено.", 2));
+            lock (http.Files) {
+                http.Files["/client_test/ext-src.zip"] = Zip("версия 2");
+                http.Files["/client_test/ver.txt"] = Encoding.UTF8.GetBytes("2");
+            }
+            Assert.True(WaitLog(form, "OK. Расширение обновлено.", 3));
+            Assert.False(WaitLog(form, "новая версия 2", 2, 3));
+            Click(form, "Стоп агента");
         }
     }
 }
