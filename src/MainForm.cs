@@ -87,9 +87,9 @@ public class MainForm : Form {
     }
 
     Srv Current() { return cmb.SelectedIndex < 0 ? null : servers[cmb.SelectedIndex]; }
-    Dictionary<string,string> Sec(string name) {
+    Dictionary<string,string> Sec(string name) { lock (secrets) {
         if (!secrets.ContainsKey(name)) secrets[name] = new Dictionary<string,string>();
-        return secrets[name]; }
+        return secrets[name]; } }
 
     void Fill() {
         var s = Current(); if (s == null) return;
@@ -119,10 +119,11 @@ public class MainForm : Form {
         string oldName = s.Name;
         Collect(s);
         if (s.Name == "") { MessageBox.Show("Задай имя сервера"); return false; }
+        lock (secrets) {
         if (oldName != s.Name && secrets.ContainsKey(oldName)) { secrets[s.Name] = secrets[oldName]; secrets.Remove(oldName); }
         var sec = Sec(s.Name);
         sec["ib"]=tIb.Text; sec["ftp"]=tFtp.Text; sec["rdp"]=tRdp.Text;
-        Store.SaveServers(servers); Store.SaveSecrets(secrets);
+        Store.SaveServers(servers); Store.SaveSecrets(secrets); }
         int idx = cmb.SelectedIndex;
         cmb.Items.Clear(); foreach (var x in servers) cmb.Items.Add(x.Name);
         cmb.SelectedIndex = idx >= 0 ? idx : 0;
@@ -133,7 +134,7 @@ public class MainForm : Form {
         servers.Add(s); cmb.Items.Add(s.Name); cmb.SelectedItem = s.Name; }
     void DelSrv() { var s = Current(); if (s == null) return;
         if (MessageBox.Show("Удалить '" + s.Name + "'?", "", MessageBoxButtons.YesNo) != DialogResult.Yes) return;
-        secrets.Remove(s.Name); servers.Remove(s); Store.SaveServers(servers); Store.SaveSecrets(secrets);
+        lock (secrets) { secrets.Remove(s.Name); servers.Remove(s); Store.SaveServers(servers); Store.SaveSecrets(secrets); }
         cmb.Items.Clear(); foreach (var x in servers) cmb.Items.Add(x.Name); if (cmb.Items.Count>0) cmb.SelectedIndex=0; }
 
     void Log(string m) {
@@ -234,7 +235,7 @@ public class MainForm : Form {
     bool Deploy(Srv s) {
         try {
             var sec = Sec(s.Name);
-            string ibpass = sec.ContainsKey("ib") ? sec["ib"] : "";
+            string ibpass; lock (secrets) ibpass = sec.ContainsKey("ib") ? sec["ib"] : "";
             string stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
             Directory.CreateDirectory(s.LogDir); Directory.CreateDirectory(s.BackupDir);
             string log = Path.Combine(s.LogDir, stamp + ".log");
@@ -261,11 +262,11 @@ public class MainForm : Form {
     }
     int Run(string exe, string args) {
         if (!File.Exists(exe)) { Log("НЕ найден 1cv8.exe: " + exe); return -1; }
-        var p = new Process();
+        using (var p = new Process()) {
         p.StartInfo.FileName = exe; p.StartInfo.Arguments = args;
         p.StartInfo.UseShellExecute = false; p.StartInfo.CreateNoWindow = true;
         p.Start(); p.WaitForExit();
-        return p.ExitCode;
+        return p.ExitCode; }
     }
     string TailLog(string f) {
         try { if (File.Exists(f)) return "лог: " + File.ReadAllText(f, Encoding.GetEncoding(1251)); }
