@@ -61,7 +61,7 @@ public class MainForm : Form {
 
         int by = 435;
         AddBtn("Сохранить", 12, by, 110, (a,b)=>DoSave(true));
-        AddBtn("Тест связи", 128, by, 100, (a,b)=>TestFtp());
+        AddBtn("Тест связи", 128, by, 100, (a,b)=>TestLink());
         var bAgent = AddBtn("Старт агента", 234, by, 120, (a,b)=>ToggleAgent()); bAgent.Name = "agent";
         AddBtn("Накат сейчас", 360, by, 120, (a,b)=>DeployNow());
         AddBtn("Открыть логи", 486, by, 120, (a,b)=>OpenLogs());
@@ -142,7 +142,7 @@ public class MainForm : Form {
         else log.AppendText(DateTime.Now.ToString("HH:mm:ss ") + m + "\r\n");
     }
 
-    void TestFtp() {
+    void TestLink() {
         var s = Current(); if (s == null) return;
         Collect(s);
         var url = s.DlUrl.TrimEnd('/') + "/ver.txt";
