@@ -238,22 +238,22 @@ public class MainForm : Form {
             string ibpass; lock (secrets) ibpass = sec.ContainsKey("ib") ? sec["ib"] : "";
             string stamp = DateTime.Now.ToString("yyyy-MM-dd_HHmmss");
             Directory.CreateDirectory(s.LogDir); Directory.CreateDirectory(s.BackupDir);
-            string log = Path.Combine(s.LogDir, stamp + ".log");
+            string logFile = Path.Combine(s.LogDir, stamp + ".log");
             string lp = "/N\"" + Q(s.IbUser) + "\"" + (ibpass != "" ? " /P\"" + Q(ibpass) + "\"" : "");
             string dyn = s.Dynamic ? "-Dynamic+" : "-Dynamic-";
             string bdir = Path.Combine(s.BackupDir, stamp);
             Directory.CreateDirectory(bdir);
             Log("Бэкап текущей версии '" + s.ExtName + "' из базы -> " + bdir);
-            int c1 = Run(s.V8Bin, "DESIGNER " + s.IbConn + " " + lp + " /DumpConfigToFiles \"" + Q(bdir) + "\" -Extension \"" + Q(s.ExtName) + "\" /Out \"" + Q(log) + "\"");
+            int c1 = Run(s.V8Bin, "DESIGNER " + s.IbConn + " " + lp + " /DumpConfigToFiles \"" + Q(bdir) + "\" -Extension \"" + Q(s.ExtName) + "\" /Out \"" + Q(logFile) + "\"");
             if (c1 != 0) Log("dump код " + c1 + " (возможно, первая установка) — продолжаю");
             var dirs = new List<string>(Directory.GetDirectories(s.BackupDir));
             dirs.Sort();
             for (int i = 0; i < dirs.Count - s.KeepBackups; i++) { try { Directory.Delete(dirs[i], true); } catch {} }
             Log("Накат ext-src (" + s.ExtSrc + ") " + dyn);
-            int c2 = Run(s.V8Bin, "DESIGNER " + s.IbConn + " " + lp + " /LoadConfigFromFiles \"" + Q(s.ExtSrc) + "\" -Extension \"" + Q(s.ExtName) + "\" /UpdateDBCfg " + dyn + " /Out \"" + Q(log) + "\"");
+            int c2 = Run(s.V8Bin, "DESIGNER " + s.IbConn + " " + lp + " /LoadConfigFromFiles \"" + Q(s.ExtSrc) + "\" -Extension \"" + Q(s.ExtName) + "\" /UpdateDBCfg " + dyn + " /Out \"" + Q(logFile) + "\"");
             if (c2 != 0) {
                 Log("ОШИБКА наката (код " + c2 + "). Вероятна монополия (реструктуризация) — активные сеансы. Бэкап: " + bdir);
-                Log(TailLog(log));
+                Log(ReadLog(logFile));
                 return false;
             }
             Log("OK. Расширение обновлено. Прежняя версия: " + bdir);
@@ -268,8 +268,8 @@ public class MainForm : Form {
         p.Start(); p.WaitForExit();
         return p.ExitCode; }
     }
-    string TailLog(string f) {
-        try { if (File.Exists(f)) return "лог: " + File.ReadAllText(f, Encoding.GetEncoding(1251)); }
+    string ReadLog(string path) {
+        try { if (File.Exists(path)) return "лог: " + File.ReadAllText(path, Encoding.GetEncoding(1251)); }
         catch {}
         return "";
     }
